@@ -306,7 +306,9 @@ internal static class PelnotecTsPlayer
         Require(!startInfo.Arguments.Contains("-ss") && !startInfo.Arguments.Contains("-hwaccel"), "no seek or hardware decode option");
 
         string uncPath = "\\\\server\\share\\主播 2026-10-23.ts";
-        Require(NormalizeVideoPath(uncPath) == uncPath, "ordinary UNC path accepted without network access");
+        // Off Windows a backslash is no separator and GetFullPath roots the path under the current
+        // folder, so there the path need only be accepted; a refusal still throws.
+        Require(NormalizeVideoPath(uncPath) == uncPath || Path.DirectorySeparatorChar != '\\', "ordinary UNC path accepted without network access");
 
         string[] rejected =
         {
